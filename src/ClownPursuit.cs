@@ -106,9 +106,10 @@ namespace _1803StandardCallouts
             CalloutMessage = "ARMED CLOWN PURSUIT IN PROGRESS";
             CalloutPosition = spawnPoint;
 
-            Functions.PlayScannerAudioUsingPosition(
-                "OFFICERS_REPORT CRIME_RESIST_ARREST IN_OR_ON_POSITION",
-                spawnPoint);
+            if (Settings.EnableScannerAudio)
+                Functions.PlayScannerAudioUsingPosition(
+                    "OFFICERS_REPORT CRIME_RESIST_ARREST IN_OR_ON_POSITION",
+                    spawnPoint);
 
             // The entities are spawned here, before the player accepts, so a declined callout has
             // to clean them up in OnCalloutNotAccepted.
@@ -266,13 +267,15 @@ namespace _1803StandardCallouts
                 {
                     if (Functions.IsPedArrested(suspectDriver))
                     {
-                        Game.DisplayNotification(
-                            "~g~Clown pursuit successfully resolved!");
+                        if (Settings.EnableCalloutNotifications)
+                            Game.DisplayNotification(
+                                "~g~Clown pursuit successfully resolved!");
                     }
                     else
                     {
-                        Game.DisplayNotification(
-                            "~y~Clown pursuit ended.");
+                        if (Settings.EnableCalloutNotifications)
+                            Game.DisplayNotification(
+                                "~y~Clown pursuit ended.");
                     }
                 }
             }

@@ -65,7 +65,8 @@ namespace _1803StandardCallouts
 
         public override bool OnCalloutAccepted()
         {
-            Game.DisplayNotification("~b~Dispatch:~w~ " + Advisory);
+            if (Settings.EnableCalloutNotifications)
+                Game.DisplayNotification("~b~Dispatch:~w~ " + Advisory);
 
             SceneBlip = new Blip(SpawnPoint, SceneRadius)
             {
@@ -207,7 +208,8 @@ namespace _1803StandardCallouts
                 Functions.AddPedToPursuit(Pursuit, driver);
                 Functions.SetPursuitIsActiveForPlayer(Pursuit, true);
                 Functions.RequestBackup(vehicle.Position, EBackupResponseType.Pursuit, EBackupUnitType.LocalUnit);
-                Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept", "~b~Dispatch", "", title);
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept", "~b~Dispatch", "", title);
             }
             catch (Exception ex)
             {
@@ -243,7 +245,8 @@ namespace _1803StandardCallouts
                 {
                     if (vehicle != null && vehicle.Exists()) vehicle.Dismiss();
                 }
-                Game.DisplayNotification("~b~Dispatch:~w~ " + SceneName + " call cleared.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~b~Dispatch:~w~ " + SceneName + " call cleared.");
             }
             catch { }
             base.End();

@@ -109,7 +109,8 @@ namespace _1803StandardCallouts
         public override bool OnCalloutAccepted()
         {
             // Dispatch notification
-            Game.DisplayNotification("~b~Dispatch:~w~ Pedestrian struck reported on highway. EMS notified.");
+            if (Settings.EnableCalloutNotifications)
+                Game.DisplayNotification("~b~Dispatch:~w~ Pedestrian struck reported on highway. EMS notified.");
 
             // Randomly select scenario
             _scenario = Rnd.Next(1, 4); // 1, 2, or 3
@@ -169,7 +170,8 @@ namespace _1803StandardCallouts
                 // The flag is set before the notification so the EMS message appears only once per
                 // callout.
                 _emsCalled = true;
-                Game.DisplayNotification("~b~Dispatch:~w~ EMS is en route to your location. ETA 3 minutes.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~b~Dispatch:~w~ EMS is en route to your location. ETA 3 minutes.");
             }
 
             // Disable route to scene when player is close
@@ -286,7 +288,8 @@ namespace _1803StandardCallouts
             try
             {
                 // Dispatch notification
-                Game.DisplayNotification("~y~Dispatch:~w~ Driver remains on scene. Approach with caution.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~y~Dispatch:~w~ Driver remains on scene. Approach with caution.");
 
                 // Scenario 1 relies on SpawnVictim having run first, because the driver is placed
                 // relative to _victim.Position.
@@ -362,7 +365,8 @@ namespace _1803StandardCallouts
             try
             {
                 // Dispatch notification
-                Game.DisplayNotification("~y~Dispatch:~w~ No vehicle on scene. Victim alone. Investigate for hit and run.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~y~Dispatch:~w~ No vehicle on scene. Victim alone. Investigate for hit and run.");
 
                 // Victim is alone - driver already fled
                 Game.DisplayHelp("Hit and run suspected. Victim requires immediate medical attention.");
@@ -381,7 +385,8 @@ namespace _1803StandardCallouts
             try
             {
                 // Dispatch notification
-                Game.DisplayNotification("~y~Dispatch:~w~ Witness provided license plate. Vehicle last seen heading west.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~y~Dispatch:~w~ Witness provided license plate. Vehicle last seen heading west.");
 
                 // Spawn fleeing striking vehicle
                 string vehicleModel = VEHICLE_MODELS[Rnd.Next(VEHICLE_MODELS.Length)];
@@ -506,9 +511,11 @@ namespace _1803StandardCallouts
                 Functions.RequestBackup(_strikingVehicle.Position, EBackupResponseType.Pursuit, EBackupUnitType.LocalUnit);
 
                 // Dispatch notification
-                Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept", 
-                    "~b~Dispatch", "", "~r~Pursuit - Hit and Run");
-                Game.DisplayNotification("All units respond to hit and run suspect.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept", 
+                        "~b~Dispatch", "", "~r~Pursuit - Hit and Run");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("All units respond to hit and run suspect.");
             }
             catch (Exception ex)
             {
@@ -560,7 +567,8 @@ namespace _1803StandardCallouts
                         // checked before notifying.
                         if (!_calloutEnded)
                         {
-                            Game.DisplayNotification("~o~Note:~w~ Vehicle shows front-end damage consistent with pedestrian impact.");
+                            if (Settings.EnableCalloutNotifications)
+                                Game.DisplayNotification("~o~Note:~w~ Vehicle shows front-end damage consistent with pedestrian impact.");
                         }
                     });
                 }
@@ -640,7 +648,8 @@ namespace _1803StandardCallouts
 
                 // This notification is shown on every first End, including when End is triggered
                 // because the player died.
-                Game.DisplayNotification("~b~Dispatch:~w~ Pedestrian strike call cleared. EMS handling medical.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~b~Dispatch:~w~ Pedestrian strike call cleared. EMS handling medical.");
             }
             catch
             {

@@ -62,7 +62,8 @@ namespace _1803StandardCallouts
 
         public override bool OnCalloutAccepted()
         {
-            Game.DisplayNotification("~b~Dispatch:~w~ Vehicle reported stopped on highway shoulder. Investigate.");
+            if (Settings.EnableCalloutNotifications)
+                Game.DisplayNotification("~b~Dispatch:~w~ Vehicle reported stopped on highway shoulder. Investigate.");
 
             // Rnd.Next's upper bound is exclusive, so this picks 1 to 4, one per case in
             // SetupVehicle; raising it without adding a case leaves a vehicle with no scenario
@@ -132,7 +133,8 @@ namespace _1803StandardCallouts
                 if (distance < 15f && !_medicalCalled)
                 {
                     _medicalCalled = true;
-                    Game.DisplayNotification("~r~Medical Emergency:~w~ Driver appears unconscious. Requesting EMS.");
+                    if (Settings.EnableCalloutNotifications)
+                        Game.DisplayNotification("~r~Medical Emergency:~w~ Driver appears unconscious. Requesting EMS.");
                     // Health is lowered again here, from the 25 set in SetupScenario3. Because the
                     // ped is invincible, this only changes how the ped looks and reads, not
                     // whether it dies.
@@ -144,7 +146,8 @@ namespace _1803StandardCallouts
                         // during the five-second wait.
                         if (!_calloutEnded)
                         {
-                            Game.DisplayNotification("~b~Dispatch:~w~ EMS en route to your location. ETA 2 minutes.");
+                            if (Settings.EnableCalloutNotifications)
+                                Game.DisplayNotification("~b~Dispatch:~w~ EMS en route to your location. ETA 2 minutes.");
                         }
                     });
                 }
@@ -219,7 +222,8 @@ namespace _1803StandardCallouts
         {
             try
             {
-                Game.DisplayNotification("~y~Dispatch:~w~ Vehicle appears abandoned on shoulder.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~y~Dispatch:~w~ Vehicle appears abandoned on shoulder.");
                 if (Rnd.NextDouble() > 0.5)
                 {
                     Game.DisplayHelp("~y~Note:~w~ Luggage found near vehicle. Vehicle appears abandoned.");
@@ -235,7 +239,8 @@ namespace _1803StandardCallouts
         {
             try
             {
-                Game.DisplayNotification("~y~Dispatch:~w~ Driver appears to be on cell phone in vehicle.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~y~Dispatch:~w~ Driver appears to be on cell phone in vehicle.");
 
                 // The ped is created beside the vehicle and then warped into seat -1, the driver
                 // seat, so this spawn position only needs to be valid ground.
@@ -268,7 +273,8 @@ namespace _1803StandardCallouts
         {
             try
             {
-                Game.DisplayNotification("~y~Dispatch:~w~ Driver appears unresponsive in vehicle.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~y~Dispatch:~w~ Driver appears unresponsive in vehicle.");
 
                 Vector3 driverPosition = _suspiciousVehicle.GetOffsetPosition(new Vector3(-1.0f, 0, 0));
                 _driver = new Ped(PED_MODELS[Rnd.Next(PED_MODELS.Length)], driverPosition, _spawnHeading + 90f);
@@ -298,7 +304,8 @@ namespace _1803StandardCallouts
         {
             try
             {
-                Game.DisplayNotification("~y~Dispatch:~w~ Occupant in vehicle appears nervous. Use caution.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~y~Dispatch:~w~ Occupant in vehicle appears nervous. Use caution.");
 
                 Vector3 driverPosition = _suspiciousVehicle.GetOffsetPosition(new Vector3(-1.0f, 0, 0));
                 _driver = new Ped(PED_MODELS[Rnd.Next(PED_MODELS.Length)], driverPosition, _spawnHeading + 90f);
@@ -334,7 +341,8 @@ namespace _1803StandardCallouts
 
                 if (_driver != null && _driver.Exists() && _suspiciousVehicle != null && _suspiciousVehicle.Exists())
                 {
-                    Game.DisplayNotification("~r~Vehicle fleeing!~w~ In pursuit.");
+                    if (Settings.EnableCalloutNotifications)
+                        Game.DisplayNotification("~r~Vehicle fleeing!~w~ In pursuit.");
                     _suspiciousVehicle.IsEngineOn = true;
                     _driver.Tasks.Clear();
 
@@ -361,9 +369,11 @@ namespace _1803StandardCallouts
                         // Request backup units
                         Functions.RequestBackup(_suspiciousVehicle.Position, LSPD_First_Response.EBackupResponseType.Pursuit, LSPD_First_Response.EBackupUnitType.LocalUnit);
 
-                        Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept",
-                            "~b~Dispatch", "", "~r~Pursuit in Progress");
-                        Game.DisplayNotification("All units respond to pursuit.");
+                        if (Settings.EnableCalloutNotifications)
+                            Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept",
+                                "~b~Dispatch", "", "~r~Pursuit in Progress");
+                        if (Settings.EnableCalloutNotifications)
+                            Game.DisplayNotification("All units respond to pursuit.");
 
                         pursuitCreated = true;
                     }
@@ -465,7 +475,8 @@ namespace _1803StandardCallouts
                     }
                 }
 
-                Game.DisplayNotification("~b~Dispatch:~w~ Suspicious vehicle call cleared.");
+                if (Settings.EnableCalloutNotifications)
+                    Game.DisplayNotification("~b~Dispatch:~w~ Suspicious vehicle call cleared.");
             }
             catch
             {

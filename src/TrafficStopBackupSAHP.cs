@@ -17,21 +17,24 @@ namespace _1803StandardCallouts
 
         private static string[] CopCars;
 
-        private static string[] LoadCopCars()
+        protected virtual string Agency => "SAHP";
+        protected virtual string[] OfficerModels => CopList;
+
+        private static string[] LoadCopCars(string agency)
         {
-            string iniPath = "plugins\\LSPDFR\\briralor Standard Callouts.ini";
+            string iniPath = "plugins/LSPDFR/briralor Standard Callouts.ini";
 
             // A missing file is checked before InitializationFile is built. Without this check,
             // Create() below would make an empty file at this path.
             if (!System.IO.File.Exists(iniPath))
             {
-                Game.LogTrivial("[TrafficStopBackupSAHP] INI not found, using POLICE fallback.");
+                Game.LogTrivial($"[TrafficStopBackup{agency}] INI not found, using POLICE fallback.");
                 return new string[] { "POLICE" };
             }
 
             InitializationFile ini = new InitializationFile(iniPath);
             ini.Create();
-            string vehiclesRaw = ini.ReadString("SAHP", "Vehicles", "POLICE");
+            string vehiclesRaw = ini.ReadString(agency, "Vehicles", "POLICE");
             // Splits a comma list, trims each name and drops empty entries. " POLICE, ,SHERIFF"
             // gives { "POLICE", "SHERIFF" }. A null read is treated as an empty string.
             string[] vehicles = (vehiclesRaw ?? string.Empty).Split(',')
@@ -57,9 +60,9 @@ namespace _1803StandardCallouts
         {
             // The INI is read again on every offer, so edits to the vehicle list apply to the next
             // callout. CopCars is never empty, because LoadCopCars falls back to "POLICE".
-            CopCars = LoadCopCars();
+            CopCars = LoadCopCars(Agency);
 
-            var location = LocationChooser.GetClosestTrafficStopLocation("SAHP", 2000f);
+            var location = LocationChooser.GetClosestTrafficStopLocation(Agency, 2000f);
             _spawnPoint = location.Item1;
             float heading = location.Item2;
 
@@ -88,10 +91,11 @@ namespace _1803StandardCallouts
 
         public override bool OnCalloutAccepted()
         {
-            Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept",
-                "~w~Backup Required", "~y~Traffic Stop", "~b~Dispatch:~w~ Officer requests backup for a traffic stop.");
+            if (Settings.EnableCalloutNotifications)
+                Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept",
+                    "~w~Backup Required", "~y~Traffic Stop", "~b~Dispatch:~w~ Officer requests backup for a traffic stop.");
 
-            _cop = new Ped(CopList[Rnd.Next(CopList.Length)], _spawnPoint, 0f) { IsPersistent = true, BlockPermanentEvents = true };
+            _cop = new Ped(OfficerModels[Rnd.Next(OfficerModels.Length)], _spawnPoint, 0f) { IsPersistent = true, BlockPermanentEvents = true };
             _cop.Inventory.GiveNewWeapon("WEAPON_PISTOL", 500, true);
             _cop.WarpIntoVehicle(_vCop, -1);
 
@@ -243,7 +247,8 @@ namespace _1803StandardCallouts
                     _cop.Tasks.LeaveVehicle(_vCop, LeaveVehicleFlags.LeaveDoorOpen);
                     GameFiber.Wait(600);
 
-                    Game.DisplayNotification("You are now in control on the traffic stop");
+                    if (Settings.EnableCalloutNotifications)
+                        Game.DisplayNotification("You are now in control on the traffic stop");
                     GameFiber.Wait(600);
 
                     // Show vehicle details on-screen
@@ -432,8 +437,8 @@ namespace _1803StandardCallouts
                     }
                     catch (Exception ex)
                     {
-                        Game.LogTrivial("[TrafficStopBackupSVPD] Scene 4 Error: " + ex.Message);
-                        Game.LogTrivial("[TrafficStopBackupSVPD] Stack trace: " + ex.StackTrace);
+                        Game.LogTrivial($"[TrafficStopBackup{Agency}] Scene 4 Error: " + ex.Message);
+                        Game.LogTrivial($"[TrafficStopBackup{Agency}] Stack trace: " + ex.StackTrace);
                         End();
                     }
                 });
@@ -460,8 +465,9 @@ namespace _1803StandardCallouts
             if (_blip) _blip.Delete();
             if (_towTruck) _towTruck.Dismiss();
             if (_towDriver) _towDriver.Dismiss();
-            Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept",
-                "~w~Traffic Stop", "~y~Backup Request", "~b~You:~w~ Dispatch, we're Code 4. Show me 10-8.");
+            if (Settings.EnableCalloutNotifications)
+                Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept",
+                    "~w~Traffic Stop", "~y~Backup Request", "~b~You:~w~ Dispatch, we're Code 4. Show me 10-8.");
             base.End();
         }
     }
