@@ -97,10 +97,8 @@ namespace Rage
     public enum VehicleDrivingFlags
     {
         None = 0,
-        FollowTraffic = 1,
         YieldToCrossingPedestrians = 2,
         DriveAroundVehicles = 4,
-        DriveAroundEmptyVehicles = 8,
         DriveAroundPeds = 16,
         DriveAroundObjects = 32,
         AllowWrongWay = 512,
@@ -110,14 +108,12 @@ namespace Rage
 
     public enum LeaveVehicleFlags
     {
-        None = 0,
         LeaveDoorOpen = 256,
     }
 
     [Flags]
     public enum AnimationFlags
     {
-        None = 0,
         Loop = 1,
     }
 
