@@ -375,6 +375,10 @@ namespace Rage
                 {
                     start();
                 }
+                catch (ThreadAbortException)
+                {
+                    // The host stopped the fiber as it shut down.
+                }
                 catch (Exception ex)
                 {
                     Game.LogTrivial("[GameFiber] Unhandled exception: " + ex);
