@@ -512,10 +512,11 @@ namespace _1803StandardCallouts
 
                 // Dispatch notification
                 if (Settings.EnableCalloutNotifications)
+                {
                     Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept", 
                         "~b~Dispatch", "", "~r~Pursuit - Hit and Run");
-                if (Settings.EnableCalloutNotifications)
                     Game.DisplayNotification("All units respond to hit and run suspect.");
+                }
             }
             catch (Exception ex)
             {

@@ -370,10 +370,11 @@ namespace _1803StandardCallouts
                         Functions.RequestBackup(_suspiciousVehicle.Position, LSPD_First_Response.EBackupResponseType.Pursuit, LSPD_First_Response.EBackupUnitType.LocalUnit);
 
                         if (Settings.EnableCalloutNotifications)
+                        {
                             Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept",
                                 "~b~Dispatch", "", "~r~Pursuit in Progress");
-                        if (Settings.EnableCalloutNotifications)
                             Game.DisplayNotification("All units respond to pursuit.");
+                        }
 
                         pursuitCreated = true;
                     }
