@@ -184,15 +184,15 @@ namespace _1803StandardCallouts
         }
 
         /// <summary>
-        /// Converts right/forward offsets along SpawnHeading into world space. Heading 0: Offset(2,
-        /// 4) = SpawnPoint + (2, 4, 0); heading 90: right is (0, -1, 0) and forward is (1, 0, 0),
-        /// so Offset(2, 4) = SpawnPoint + (4, -2, 0).
+        /// Converts right/forward offsets along SpawnHeading into world space. Headings turn
+        /// counter-clockwise. Heading 0: Offset(2, 4) = SpawnPoint + (2, 4, 0); heading 90: right
+        /// is (0, 1, 0) and forward is (-1, 0, 0), so Offset(2, 4) = SpawnPoint + (-4, 2, 0).
         /// </summary>
         protected Vector3 Offset(float right, float forward)
         {
             double radians = SpawnHeading * Math.PI / 180.0;
-            Vector3 rightVector = new Vector3((float)Math.Cos(radians), -(float)Math.Sin(radians), 0f);
-            Vector3 forwardVector = new Vector3((float)Math.Sin(radians), (float)Math.Cos(radians), 0f);
+            Vector3 rightVector = new Vector3((float)Math.Cos(radians), (float)Math.Sin(radians), 0f);
+            Vector3 forwardVector = new Vector3(-(float)Math.Sin(radians), (float)Math.Cos(radians), 0f);
             return SpawnPoint + rightVector * right + forwardVector * forward;
         }
 

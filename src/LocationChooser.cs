@@ -371,13 +371,13 @@ namespace _1803StandardCallouts
 
         private static Vector3 OffsetToRightShoulder(Vector3 position, float heading, float meters)
         {
-            // Moves the point 15 m along (cos h, -sin h) in the XY plane and leaves Z alone. For
-            // example, heading 0 gives (+15, 0, 0) and heading 90 gives (0, -15, 0). The heading
-            // stays the same.
+            // Headings turn counter-clockwise from north, so the right side is (cos h, sin h) in
+            // the XY plane; Z is left alone. For example, heading 0 gives (+15, 0, 0) and heading
+            // 90 gives (0, +15, 0). The heading stays the same.
             double radians = heading * Math.PI / 180.0;
             return position + new Vector3(
                 (float)Math.Cos(radians) * meters,
-                -(float)Math.Sin(radians) * meters,
+                (float)Math.Sin(radians) * meters,
                 0f);
         }
 

@@ -52,9 +52,9 @@ namespace _1803StandardCallouts
         private Blip _blip;
         private Vector3 _spawnPoint;
         private LHandle _pursuit;
-        private bool _pursuitCreated, _scene1, _scene2, _scene3, _scene4, _notificationDisplayed;
-        private Vehicle _towTruck;
-        private Ped _towDriver;
+        private bool _pursuitCreated, _scene1, _scene2, _scene3, _scene4, _notificationDisplayed, _calloutEnded;
+        private Vehicle _towTruck, _taxi;
+        private Ped _towDriver, _taxiDriver;
 
         public override bool OnBeforeCalloutDisplayed()
         {
@@ -192,35 +192,32 @@ namespace _1803StandardCallouts
 
                         // Taxi spawns near the driver
                         Vector3 taxiSpawn = _v.Position.Around(10f);
-                        // The taxi is not stored in a field, so End never dismisses it or its
-                        // driver. They stay persistent once the callout ends.
-                        Vehicle taxi = new Vehicle("TAXI", taxiSpawn, _v.Heading);
-                        Ped taxiDriver = new Ped("S_M_Y_CabDriver_01", taxiSpawn, _v.Heading)
+                        // Like the tow truck, the taxi and its driver are dismissed in End.
+                        _taxi = new Vehicle("TAXI", taxiSpawn, _v.Heading);
+                        _taxiDriver = new Ped("S_M_Y_CabDriver_01", taxiSpawn, _v.Heading)
                         {
                             IsPersistent = true
                         };
-                        taxiDriver.WarpIntoVehicle(taxi, -1);
+                        _taxiDriver.WarpIntoVehicle(_taxi, -1);
 
                         GameFiber.Wait(500);
 
                         // Suspect into Taxi BEFORE it departs
-                        if (_v.Exists() && taxi.Exists())
+                        if (_v.Exists() && _taxi.Exists())
                         {
                             _v.Tasks.Clear();
-                            // The suspect is warped into the driver seat and drives the taxi away
-                            // himself. The cab driver placed there a moment earlier is displaced
-                            // from that seat.
-                            _v.WarpIntoVehicle(taxi, -1);
-                            _v.Tasks.CruiseWithVehicle(20f, VehicleDrivingFlags.None);
+                            // The suspect rides in the passenger seat and the cab driver drives.
+                            _v.WarpIntoVehicle(_taxi, 0);
+                            _taxiDriver.Tasks.CruiseWithVehicle(20f, VehicleDrivingFlags.None);
                         }
 
                         // Track ONLY suspect — leave tow truck/driver/cop alone
                         GameFiber.StartNew(() =>
                         {
                             // This watcher fiber ends the callout once the suspect is more than
-                            // 100 units from the player. The loop also stops if _v becomes
-                            // invalid, for example after End dismisses it.
-                            while (_v && _v.Exists())
+                            // 100 units from the player. The loop also stops once the callout has
+                            // ended or _v becomes invalid.
+                            while (!_calloutEnded && _v && _v.Exists())
                             {
                                 if (_v.DistanceTo(Game.LocalPlayer.Character.Position) > 100f)
                                 {
@@ -327,6 +324,7 @@ namespace _1803StandardCallouts
                         GameFiber.Wait(10000);
                         Game.DisplaySubtitle("~b~Officer:~w~ I'm writing you a ticket...", 3000);
                         GameFiber.Wait(3000);
+                        if (_calloutEnded) return;
 
                         // Stop the notepad animation
                         if (_cop.Exists())
@@ -389,6 +387,7 @@ namespace _1803StandardCallouts
                             }
                         }
 
+                        if (_calloutEnded) return;
                         if (_cop.Exists() && _vCop.Exists() && _cop.IsInVehicle(_vCop, false))
                         {
                             _vCop.Doors[0].Close(true);
@@ -451,11 +450,13 @@ namespace _1803StandardCallouts
         }
 
         /// <summary>
-        /// End can be reached from several fibers and from Process. Each handle is tested before
-        /// use, so a second call only acts on entities that are still valid.
+        /// End can be reached from several fibers and from Process. The flag makes every call
+        /// after the first a no-op.
         /// </summary>
         public override void End()
         {
+            if (_calloutEnded) return;
+            _calloutEnded = true;
             if (_cop) _cop.Dismiss();
             if (_v) _v.Dismiss();
             if (_vV) _vV.Dismiss();
@@ -465,6 +466,8 @@ namespace _1803StandardCallouts
             if (_blip) _blip.Delete();
             if (_towTruck) _towTruck.Dismiss();
             if (_towDriver) _towDriver.Dismiss();
+            if (_taxi) _taxi.Dismiss();
+            if (_taxiDriver) _taxiDriver.Dismiss();
             if (Settings.EnableCalloutNotifications)
                 Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept",
                     "~w~Traffic Stop", "~y~Backup Request", "~b~You:~w~ Dispatch, we're Code 4. Show me 10-8.");

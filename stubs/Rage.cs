@@ -118,8 +118,8 @@ namespace Rage
     }
 
     /// <summary>
-    /// Headings are in degrees, clockwise from +Y: forward is (sin h, cos h, 0) and right is
-    /// (cos h, -sin h, 0), the same convention the plug-in uses for its own offsets.
+    /// Headings are in degrees, counter-clockwise from +Y (90 faces west): forward is
+    /// (-sin h, cos h, 0) and right is (cos h, sin h, 0).
     /// </summary>
     public abstract class Entity
     {
@@ -145,7 +145,7 @@ namespace Rage
             get
             {
                 double h = Heading * Math.PI / 180.0;
-                return new Vector3((float)Math.Sin(h), (float)Math.Cos(h), 0f);
+                return new Vector3(-(float)Math.Sin(h), (float)Math.Cos(h), 0f);
             }
         }
 
@@ -154,7 +154,7 @@ namespace Rage
             get
             {
                 double h = Heading * Math.PI / 180.0;
-                return new Vector3((float)Math.Cos(h), -(float)Math.Sin(h), 0f);
+                return new Vector3((float)Math.Cos(h), (float)Math.Sin(h), 0f);
             }
         }
 

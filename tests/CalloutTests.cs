@@ -157,7 +157,7 @@ namespace _1803StandardCallouts.Tests
                 host.Player.Position = driver.Position + new Vector3(150f, 0f, 0f);
                 Assert.True(TestHost.WaitFor(() => tow.HasEnded));
                 Assert.False(TestHost.Field<Vehicle>(tow, "_towTruck").IsPersistent);
-                Assert.DoesNotContain("Vehicle TAXI dismissed", host.Output);
+                Assert.Contains("Vehicle TAXI dismissed", host.Output);
 
                 host.Player.Position = TestHost.Start;
                 host.Pick(typeof(TrafficStopBackupSAHP), 4);

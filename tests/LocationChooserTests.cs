@@ -14,7 +14,7 @@ namespace _1803StandardCallouts.Tests
         private static Vector3 OnShoulder(Vector3 spot, float heading)
         {
             double radians = heading * Math.PI / 180.0;
-            return spot + new Vector3((float)Math.Cos(radians) * 15f, -(float)Math.Sin(radians) * 15f, 0f);
+            return spot + new Vector3((float)Math.Cos(radians) * 15f, (float)Math.Sin(radians) * 15f, 0f);
         }
 
         private static float RawDistance((Vector3 position, float heading) location, Vector3 from)
@@ -63,6 +63,8 @@ namespace _1803StandardCallouts.Tests
             var all = LocationChooser.GetAllLocations();
             Assert.Equal(LocationChooser.GetTotalLocationCount(), all.Length);
             Assert.Contains((OnShoulder(BlaineSpot, 334.23f), 334.23f), all);
+            // Heading 93.26 faces west, so its right shoulder lies about 15 north.
+            Assert.Contains(all, location => location.heading == 93.26f && location.position.Y > -2615.07f + 14.9f);
             Assert.True(LocationChooser.IsLocationValid(BlaineSpot));
             Assert.True(all.All(location => LocationChooser.IsLocationValid(location.position)));
             Assert.False(LocationChooser.IsLocationValid(new Vector3(9000f, 9000f, 0f)));
