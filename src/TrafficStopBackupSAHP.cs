@@ -13,7 +13,7 @@ namespace _1803StandardCallouts
     public class TrafficStopBackupSAHP : Callout
     {
         private static readonly string[] CopList = { "S_M_Y_HWAYCOP_01", "S_F_Y_HWAYCOP_01" };
-        private static readonly string[] VCars = { "16CHARGER", "BALLER", "BALLER2", "BISON", "BISON2", "BJXL", "CAVALCADE", "CHEETAH", "COGCABRIO", "ASEA", "ADDER", "FELON", "FELON2", "ZENTORNO", "WARRENER", "RAPIDGT", "INTRUDER", "FELTZER2", "FQ2", "RANCHERXL", "REBEL", "SCHWARZER", "COQUETTE", "CARBONIZZARE", "EMPEROR", "SULTAN", "EXEMPLAR", "MASSACRO", "DOMINATOR", "ASTEROPE", "PRAIRIE", "NINEF", "WASHINGTON", "CHINO", "CASCO", "INFERNUS", "ZTYPE", "DILETTANTE", "VIRGO", "F620", "PRIMO", "SENTINEL", "WINDSOR", "DUKES", "GAUNTLET", "BUFFALO" };
+        private static readonly string[] SuspectCars = { "16CHARGER", "BALLER", "BALLER2", "BISON", "BISON2", "BJXL", "CAVALCADE", "CHEETAH", "COGCABRIO", "ASEA", "ADDER", "FELON", "FELON2", "ZENTORNO", "WARRENER", "RAPIDGT", "INTRUDER", "FELTZER2", "FQ2", "RANCHERXL", "REBEL", "SCHWARZER", "COQUETTE", "CARBONIZZARE", "EMPEROR", "SULTAN", "EXEMPLAR", "MASSACRO", "DOMINATOR", "ASTEROPE", "PRAIRIE", "NINEF", "WASHINGTON", "CHINO", "CASCO", "INFERNUS", "ZTYPE", "DILETTANTE", "VIRGO", "F620", "PRIMO", "SENTINEL", "WINDSOR", "DUKES", "GAUNTLET", "BUFFALO" };
 
         private static string[] CopCars;
 
@@ -47,12 +47,12 @@ namespace _1803StandardCallouts
         }
 
         private static readonly Random Rnd = new Random();
-        private Ped _cop, _v;
-        private Vehicle _vCop, _vV;
+        private Ped _cop, _suspect;
+        private Vehicle _copVehicle, _suspectVehicle;
         private Blip _blip;
         private Vector3 _spawnPoint;
         private LHandle _pursuit;
-        private bool _pursuitCreated, _scene1, _scene2, _scene3, _scene4, _notificationDisplayed, _calloutEnded;
+        private bool _pursuitCreated, _scene1, _scene2, _scene3, _scene4, _sceneStarted, _calloutEnded;
         private Vehicle _towTruck, _taxi;
         private Ped _towDriver, _taxiDriver;
 
@@ -66,14 +66,14 @@ namespace _1803StandardCallouts
             _spawnPoint = location.Item1;
             float heading = location.Item2;
 
-            _vCop = new Vehicle(CopCars[Rnd.Next(CopCars.Length)], _spawnPoint, heading);
+            _copVehicle = new Vehicle(CopCars[Rnd.Next(CopCars.Length)], _spawnPoint, heading);
             // The stopped car spawns 10 units ahead along the cop car's forward axis, with the
             // same heading, so the cop car sits behind it.
-            _vV = new Vehicle(VCars[Rnd.Next(VCars.Length)],
-       _vCop.GetOffsetPosition(new Vector3(0f, 10f, 0f)), _vCop.Heading);
+            _suspectVehicle = new Vehicle(SuspectCars[Rnd.Next(SuspectCars.Length)],
+       _copVehicle.GetOffsetPosition(new Vector3(0f, 10f, 0f)), _copVehicle.Heading);
             // Lights on with the siren muted marks a stopped patrol car without a constant siren.
-            _vCop.IsSirenOn = true;
-            _vCop.IsSirenSilent = true;
+            _copVehicle.IsSirenOn = true;
+            _copVehicle.IsSirenSilent = true;
 
             // Rnd.Next(1, 5) has an exclusive upper bound, so scene is 1 to 4 and exactly one of
             // the four flags below is set.
@@ -97,12 +97,12 @@ namespace _1803StandardCallouts
 
             _cop = new Ped(OfficerModels[Rnd.Next(OfficerModels.Length)], _spawnPoint, 0f) { IsPersistent = true, BlockPermanentEvents = true };
             _cop.Inventory.GiveNewWeapon("WEAPON_PISTOL", 500, true);
-            _cop.WarpIntoVehicle(_vCop, -1);
+            _cop.WarpIntoVehicle(_copVehicle, -1);
 
-            _v = new Ped(_spawnPoint) { IsPersistent = true, BlockPermanentEvents = true };
-            _v.WarpIntoVehicle(_vV, -1);
+            _suspect = new Ped(_spawnPoint) { IsPersistent = true, BlockPermanentEvents = true };
+            _suspect.WarpIntoVehicle(_suspectVehicle, -1);
 
-            _blip = new Blip(_vCop) { Color = Color.Green };
+            _blip = new Blip(_copVehicle) { Color = Color.Green };
             _blip.EnableRoute(Color.Green);
 
             return base.OnCalloutAccepted();
@@ -111,54 +111,54 @@ namespace _1803StandardCallouts
         public override void Process()
         {
             var player = Game.LocalPlayer.Character;
-            // _notificationDisplayed is set before the fiber starts, so later Process ticks do not
+            // _sceneStarted is set before the fiber starts, so later Process ticks do not
             // start the scene again. Scenes 2 and 4 use the same flag, and scene 3 uses
             // _pursuitCreated.
-            if (_scene1 && !_notificationDisplayed && _cop.DistanceTo(player) < 35f)
+            if (_scene1 && !_sceneStarted && _cop.DistanceTo(player) < 35f)
             {
-                _notificationDisplayed = true;
+                _sceneStarted = true;
                 GameFiber.StartNew(() =>
                 {
                     try
                     {
-                        // Stop the Ford FIRST
-                        if (_vV.Exists())
+                        // Stop the suspect's car FIRST
+                        if (_suspectVehicle.Exists())
                         {
-                            _vV.IsEngineOn = false;
+                            _suspectVehicle.IsEngineOn = false;
                             // Zeroing forward speed and stepping back half a unit keeps the car
                             // from rolling into the tow truck that spawns in front of it.
-                            NativeFunction.CallByName<uint>("SET_VEHICLE_FORWARD_SPEED", _vV, 0.0f);
-                            _vV.Position = _vV.Position - _vV.ForwardVector * 0.5f;
+                            NativeFunction.CallByName<uint>("SET_VEHICLE_FORWARD_SPEED", _suspectVehicle, 0.0f);
+                            _suspectVehicle.Position = _suspectVehicle.Position - _suspectVehicle.ForwardVector * 0.5f;
                         }
 
-                        // Cop exits and stands beside the Ford (to its right)
-                        if (_cop.Exists() && _cop.IsInAnyVehicle(false)) _cop.Tasks.LeaveVehicle(_vCop, LeaveVehicleFlags.LeaveDoorOpen);
-                        if (_v.Exists() && _v.IsInAnyVehicle(false)) _v.Tasks.LeaveVehicle(_vV, LeaveVehicleFlags.LeaveDoorOpen);
+                        // Cop exits and stands beside the suspect's car (to its right)
+                        if (_cop.Exists() && _cop.IsInAnyVehicle(false)) _cop.Tasks.LeaveVehicle(_copVehicle, LeaveVehicleFlags.LeaveDoorOpen);
+                        if (_suspect.Exists() && _suspect.IsInAnyVehicle(false)) _suspect.Tasks.LeaveVehicle(_suspectVehicle, LeaveVehicleFlags.LeaveDoorOpen);
 
                         // This gives the exit tasks time to start before both peds are teleported.
                         // The teleport moves them even if the exit animation has not finished.
                         GameFiber.Wait(500);
 
-                        Vector3 sideSpot = _vV.GetOffsetPositionRight(1.5f);
+                        Vector3 sideSpot = _suspectVehicle.GetOffsetPositionRight(1.5f);
                         // The two peds are placed 0.4 units apart along world X, not the car's
                         // axis, so they do not spawn inside each other.
                         _cop.Position = sideSpot + new Vector3(0.2f, 0f, 0f);
-                        _v.Position = sideSpot + new Vector3(-0.2f, 0f, 0f);
+                        _suspect.Position = sideSpot + new Vector3(-0.2f, 0f, 0f);
 
                         // Both face each other 180°
-                        NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY", _cop, _v, -1);
-                        NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY", _v, _cop, -1);
+                        NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY", _cop, _suspect, -1);
+                        NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY", _suspect, _cop, -1);
 
                         // Idle + point gestures, looping
                         _cop.Tasks.PlayAnimation("amb@world_human_cop_idles@male@idle_a", "idle_b", 1f, AnimationFlags.Loop);
-                        _v.Tasks.PlayAnimation("gestures@m@standing@casual", "gesture_point", 1f, AnimationFlags.Loop);
+                        _suspect.Tasks.PlayAnimation("gestures@m@standing@casual", "gesture_point", 1f, AnimationFlags.Loop);
 
                         GameFiber.Wait(1000);
                         Game.DisplaySubtitle("~b~Officer:~w~ We are towing this car and I am calling a Taxi for the driver...", 5000);
 
-                        // Tow truck spawns in front of Ford
-                        Vector3 behind = _vV.GetOffsetPositionFront(8f);
-                        _towTruck = new Vehicle("TOWTRUCK2", behind, _vV.Heading)
+                        // Tow truck spawns in front of the suspect's car
+                        Vector3 towTruckSpawn = _suspectVehicle.GetOffsetPositionFront(8f);
+                        _towTruck = new Vehicle("TOWTRUCK2", towTruckSpawn, _suspectVehicle.Heading)
                         {
                             IsPersistent = true,
                             IsEngineOn = true,
@@ -180,10 +180,10 @@ namespace _1803StandardCallouts
 
                         GameFiber.Wait(1000);
 
-                        // Attach the Ford to the tow truck
-                        if (_towTruck.Exists() && _vV.Exists())
+                        // Attach the suspect's car to the tow truck
+                        if (_towTruck.Exists() && _suspectVehicle.Exists())
                         {
-                            NativeFunction.CallByName<uint>("SET_VEHICLE_TOW_TRUCK_VEHICLE", _towTruck, _vV);
+                            NativeFunction.CallByName<uint>("SET_VEHICLE_TOW_TRUCK_VEHICLE", _towTruck, _suspectVehicle);
                         }
 
                         // The tow driver cruises with no destination. Both the tow truck and the
@@ -191,10 +191,10 @@ namespace _1803StandardCallouts
                         _towDriver.Tasks.CruiseWithVehicle(15f, VehicleDrivingFlags.Emergency);
 
                         // Taxi spawns near the driver
-                        Vector3 taxiSpawn = _v.Position.Around(10f);
+                        Vector3 taxiSpawn = _suspect.Position.Around(10f);
                         // Like the tow truck, the taxi and its driver are dismissed in End.
-                        _taxi = new Vehicle("TAXI", taxiSpawn, _v.Heading);
-                        _taxiDriver = new Ped("S_M_Y_CabDriver_01", taxiSpawn, _v.Heading)
+                        _taxi = new Vehicle("TAXI", taxiSpawn, _suspect.Heading);
+                        _taxiDriver = new Ped("S_M_Y_CabDriver_01", taxiSpawn, _suspect.Heading)
                         {
                             IsPersistent = true
                         };
@@ -203,11 +203,11 @@ namespace _1803StandardCallouts
                         GameFiber.Wait(500);
 
                         // Suspect into Taxi BEFORE it departs
-                        if (_v.Exists() && _taxi.Exists())
+                        if (_suspect.Exists() && _taxi.Exists())
                         {
-                            _v.Tasks.Clear();
+                            _suspect.Tasks.Clear();
                             // The suspect rides in the passenger seat and the cab driver drives.
-                            _v.WarpIntoVehicle(_taxi, 0);
+                            _suspect.WarpIntoVehicle(_taxi, 0);
                             _taxiDriver.Tasks.CruiseWithVehicle(20f, VehicleDrivingFlags.None);
                         }
 
@@ -216,10 +216,10 @@ namespace _1803StandardCallouts
                         {
                             // This watcher fiber ends the callout once the suspect is more than
                             // 100 units from the player. The loop also stops once the callout has
-                            // ended or _v becomes invalid.
-                            while (!_calloutEnded && _v && _v.Exists())
+                            // ended or _suspect becomes invalid.
+                            while (!_calloutEnded && _suspect && _suspect.Exists())
                             {
-                                if (_v.DistanceTo(Game.LocalPlayer.Character.Position) > 100f)
+                                if (_suspect.DistanceTo(Game.LocalPlayer.Character.Position) > 100f)
                                 {
                                     End();
                                     return;
@@ -235,13 +235,13 @@ namespace _1803StandardCallouts
             // This scene needs the player on foot. If the player stays in a vehicle, the handover
             // never triggers, and the callout only ends by death or arrest of the suspect or by
             // the player.
-            if (_scene2 && !_notificationDisplayed && _cop.DistanceTo(player) < 25f && player.IsOnFoot)
+            if (_scene2 && !_sceneStarted && _cop.DistanceTo(player) < 25f && player.IsOnFoot)
             {
-                _notificationDisplayed = true;
+                _sceneStarted = true;
                 GameFiber.StartNew(() =>
                 {
                     // Cop exits his car
-                    _cop.Tasks.LeaveVehicle(_vCop, LeaveVehicleFlags.LeaveDoorOpen);
+                    _cop.Tasks.LeaveVehicle(_copVehicle, LeaveVehicleFlags.LeaveDoorOpen);
                     GameFiber.Wait(600);
 
                     if (Settings.EnableCalloutNotifications)
@@ -249,7 +249,7 @@ namespace _1803StandardCallouts
                     GameFiber.Wait(600);
 
                     // Show vehicle details on-screen
-                    Functions.DisplayVehicleRecord(_vV, true);
+                    Functions.DisplayVehicleRecord(_suspectVehicle, true);
                 });
             }
 
@@ -261,17 +261,17 @@ namespace _1803StandardCallouts
                 _pursuitCreated = true;
                 GameFiber.StartNew(() =>
                 {
-                    _v.Tasks.CruiseWithVehicle(40f, VehicleDrivingFlags.Emergency);
+                    _suspect.Tasks.CruiseWithVehicle(40f, VehicleDrivingFlags.Emergency);
 
                     _pursuit = Functions.CreatePursuit();
-                    Functions.AddPedToPursuit(_pursuit, _v);
+                    Functions.AddPedToPursuit(_pursuit, _suspect);
                     Functions.SetPursuitIsActiveForPlayer(_pursuit, true);
                 });
             }
 
-            if (_scene4 && !_notificationDisplayed && _cop.DistanceTo(player) < 25f)
+            if (_scene4 && !_sceneStarted && _cop.DistanceTo(player) < 25f)
             {
-                _notificationDisplayed = true;
+                _sceneStarted = true;
                 GameFiber.StartNew(() =>
                 {
                     try
@@ -279,7 +279,7 @@ namespace _1803StandardCallouts
                         // First, ensure cop is out of the vehicle
                         if (_cop.Exists() && _cop.IsInAnyVehicle(false))
                         {
-                            _cop.Tasks.LeaveVehicle(_vCop, LeaveVehicleFlags.LeaveDoorOpen);
+                            _cop.Tasks.LeaveVehicle(_copVehicle, LeaveVehicleFlags.LeaveDoorOpen);
                             // The extra wait gives the exit animation time to finish before the
                             // walk task is issued. Otherwise Tasks.Clear would cut off the exit.
                             GameFiber.Wait(1500); // Longer wait for leave animation
@@ -288,7 +288,7 @@ namespace _1803StandardCallouts
                         GameFiber.Wait(500);
 
                         // Walk around to driver's side window (left side)
-                        Vector3 driverWindowSpot = _vV.GetOffsetPosition(new Vector3(-1f, 0f, 0f));
+                        Vector3 driverWindowSpot = _suspectVehicle.GetOffsetPosition(new Vector3(-1f, 0f, 0f));
 
                         _cop.Tasks.Clear();
                         NativeFunction.CallByName<uint>("TASK_GO_TO_COORD_ANY_MEANS",
@@ -306,10 +306,10 @@ namespace _1803StandardCallouts
                             waitCount++;
                         }
 
-                        // Stop walking, face Ford
-                        if (_cop.Exists() && _vV.Exists())
+                        // Stop walking, face the suspect's car
+                        if (_cop.Exists() && _suspectVehicle.Exists())
                         {
-                            NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY", _cop, _vV, -1);
+                            NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY", _cop, _suspectVehicle, -1);
                             GameFiber.Wait(800);
                         }
 
@@ -331,7 +331,7 @@ namespace _1803StandardCallouts
                             _cop.Tasks.Clear();
 
                         // Walk back to passenger door
-                        Vector3 passengerDoorSpot = _vCop.GetOffsetPosition(new Vector3(-1.5f, 1.5f, 0f));
+                        Vector3 passengerDoorSpot = _copVehicle.GetOffsetPosition(new Vector3(-1.5f, 1.5f, 0f));
 
                         // Clear all tasks and walk directly to passenger door
                         if (_cop.Exists())
@@ -351,28 +351,28 @@ namespace _1803StandardCallouts
                         }
 
                         // Cop stops and turns to face cop car
-                        if (_cop.Exists() && _vCop.Exists())
+                        if (_cop.Exists() && _copVehicle.Exists())
                         {
                             _cop.Tasks.Clear();
-                            NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY", _cop, _vCop, -1);
+                            NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY", _cop, _copVehicle, -1);
                             GameFiber.Wait(800);
                         }
 
                         // Open Door
-                        if (_cop.Exists() && _vCop.Exists())
+                        if (_cop.Exists() && _copVehicle.Exists())
                         {
                             // Door index 0 is opened before the enter task so the walk-in does not
                             // stall on a closed door.
-                            _vCop.Doors[0].Open(true);
+                            _copVehicle.Doors[0].Open(true);
                             GameFiber.Wait(300);
 
                             _cop.Tasks.Clear();
                             GameFiber.Wait(100);
 
-                            _cop.Tasks.EnterVehicle(_vCop, -1);
+                            _cop.Tasks.EnterVehicle(_copVehicle, -1);
 
                             int enterWait = 0;
-                            while (_cop.Exists() && _vCop.Exists() && !_cop.IsInVehicle(_vCop, false) && enterWait < 50)
+                            while (_cop.Exists() && _copVehicle.Exists() && !_cop.IsInVehicle(_copVehicle, false) && enterWait < 50)
                             {
                                 GameFiber.Wait(100);
                                 enterWait++;
@@ -380,46 +380,46 @@ namespace _1803StandardCallouts
 
                             // If the cop did not get in within the 5 s cap, he is warped into the
                             // driver seat so the departure below can still run.
-                            if (_cop.Exists() && _vCop.Exists() && !_cop.IsInVehicle(_vCop, false))
+                            if (_cop.Exists() && _copVehicle.Exists() && !_cop.IsInVehicle(_copVehicle, false))
                             {
                                 Game.LogTrivial("[Scene4] Warping cop into vehicle...");
-                                _cop.WarpIntoVehicle(_vCop, -1);
+                                _cop.WarpIntoVehicle(_copVehicle, -1);
                             }
                         }
 
                         if (_calloutEnded) return;
-                        if (_cop.Exists() && _vCop.Exists() && _cop.IsInVehicle(_vCop, false))
+                        if (_cop.Exists() && _copVehicle.Exists() && _cop.IsInVehicle(_copVehicle, false))
                         {
-                            _vCop.Doors[0].Close(true);
-                            _vCop.IsSirenOn = false;
-                            _vCop.IsSirenSilent = true;
-                            _vCop.IsEngineOn = true;
+                            _copVehicle.Doors[0].Close(true);
+                            _copVehicle.IsSirenOn = false;
+                            _copVehicle.IsSirenSilent = true;
+                            _copVehicle.IsEngineOn = true;
 
                             // Suspect stays put briefly before departing
                             GameFiber.Wait(1000);
-                            if (_v.Exists() && _vV.Exists())
+                            if (_suspect.Exists() && _suspectVehicle.Exists())
                             {
-                                if (!_v.IsInVehicle(_vV, false))
+                                if (!_suspect.IsInVehicle(_suspectVehicle, false))
                                 {
-                                    _v.WarpIntoVehicle(_vV, -1);
+                                    _suspect.WarpIntoVehicle(_suspectVehicle, -1);
                                 }
-                                _vV.IsEngineOn = true;
-                                _v.Tasks.Clear();
-                                Vector3 suspectDestination = _vV.Position + _vV.ForwardVector * 100f;
+                                _suspectVehicle.IsEngineOn = true;
+                                _suspect.Tasks.Clear();
+                                Vector3 suspectDestination = _suspectVehicle.Position + _suspectVehicle.ForwardVector * 100f;
                                 // Each driver heads for a point 100 units from its own car's
                                 // position at that moment. The suspect goes forward, and the cop
                                 // goes backward by the reverse of his forward vector.
-                                _v.Tasks.DriveToPosition(suspectDestination, 12f, (VehicleDrivingFlags)183);
+                                _suspect.Tasks.DriveToPosition(suspectDestination, 12f, (VehicleDrivingFlags)183);
                             }
 
                             GameFiber.Wait(2000);
 
                             // Cop drives to a point 100 meters behind his car
-                            if (_cop.Exists() && _vCop.Exists())
+                            if (_cop.Exists() && _copVehicle.Exists())
                             {
                                 _cop.Tasks.Clear();
 
-                                Vector3 copDestination = _vCop.Position - _vCop.ForwardVector * 100f;
+                                Vector3 copDestination = _copVehicle.Position - _copVehicle.ForwardVector * 100f;
                                 _cop.Tasks.DriveToPosition(copDestination, 15f, (VehicleDrivingFlags)183);
                             }
 
@@ -443,9 +443,9 @@ namespace _1803StandardCallouts
                 });
             }
 
-            // This check runs every tick. _v is tested for validity first, so a dismissed or
+            // This check runs every tick. _suspect is tested for validity first, so a dismissed or
             // deleted suspect does not throw here.
-            if (player.IsDead || (_v && (_v.IsDead || Functions.IsPedArrested(_v)))) End();
+            if (player.IsDead || (_suspect && (_suspect.IsDead || Functions.IsPedArrested(_suspect)))) End();
             base.Process();
         }
 
@@ -458,9 +458,9 @@ namespace _1803StandardCallouts
             if (_calloutEnded) return;
             _calloutEnded = true;
             if (_cop) _cop.Dismiss();
-            if (_v) _v.Dismiss();
-            if (_vV) _vV.Dismiss();
-            if (_vCop) _vCop.Dismiss();
+            if (_suspect) _suspect.Dismiss();
+            if (_suspectVehicle) _suspectVehicle.Dismiss();
+            if (_copVehicle) _copVehicle.Dismiss();
             // The blip is deleted, but the peds and vehicles are dismissed so the game can clean
             // them up normally instead of removing them on screen.
             if (_blip) _blip.Delete();

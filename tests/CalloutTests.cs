@@ -92,11 +92,11 @@ namespace _1803StandardCallouts.Tests
 
                 Callout callout = host.Offer(type);
                 Assert.Equal(LocationChooser.GetClosestTrafficStopLocation(agency).position, callout.CalloutPosition);
-                Assert.Equal(agency + "CAR", TestHost.Field<Vehicle>(callout, "_vCop").Model);
+                Assert.Equal(agency + "CAR", TestHost.Field<Vehicle>(callout, "_copVehicle").Model);
                 Assert.True(callout.OnCalloutAccepted());
-                Ped driver = TestHost.Field<Ped>(callout, "_v");
+                Ped driver = TestHost.Field<Ped>(callout, "_suspect");
                 Assert.Equal(officer, TestHost.Field<Ped>(callout, "_cop").Model);
-                Assert.True(driver.IsInVehicle(TestHost.Field<Vehicle>(callout, "_vV"), false));
+                Assert.True(driver.IsInVehicle(TestHost.Field<Vehicle>(callout, "_suspectVehicle"), false));
 
                 host.ArriveAt(callout);
                 Assert.True(TestHost.WaitFor(() => TestHost.Field<LHandle>(callout, "_pursuit") != null));
@@ -118,11 +118,11 @@ namespace _1803StandardCallouts.Tests
                 host.Ini.Write("SAHP", "Vehicles", " , ");
                 host.Pick(typeof(TrafficStopBackupSAHP), 2);
                 Callout blank = host.Offer(typeof(TrafficStopBackupSAHP));
-                Assert.Equal("POLICE", TestHost.Field<Vehicle>(blank, "_vCop").Model);
+                Assert.Equal("POLICE", TestHost.Field<Vehicle>(blank, "_copVehicle").Model);
 
                 File.Delete(host.IniPath);
                 Callout missing = host.Offer(typeof(TrafficStopBackupSAHP));
-                Assert.Equal("POLICE", TestHost.Field<Vehicle>(missing, "_vCop").Model);
+                Assert.Equal("POLICE", TestHost.Field<Vehicle>(missing, "_copVehicle").Model);
                 Assert.Contains("[TrafficStopBackupSAHP] INI not found", host.Output);
 
                 Assert.True(missing.OnCalloutAccepted());
@@ -151,7 +151,7 @@ namespace _1803StandardCallouts.Tests
                 var tow = host.Accept<TrafficStopBackupSAHP>();
                 host.ArriveAt(tow);
                 Assert.True(TestHost.WaitFor(() => host.Output.Contains("warped into Vehicle TAXI")));
-                Ped driver = TestHost.Field<Ped>(tow, "_v");
+                Ped driver = TestHost.Field<Ped>(tow, "_suspect");
                 Assert.Contains("SET_VEHICLE_TOW_TRUCK_VEHICLE", host.Output);
                 Assert.False(tow.HasEnded);
                 host.Player.Position = driver.Position + new Vector3(150f, 0f, 0f);
@@ -165,7 +165,7 @@ namespace _1803StandardCallouts.Tests
                 host.ArriveAt(ticket);
                 Assert.True(TestHost.WaitFor(() => ticket.HasEnded, 60));
                 Assert.Contains("I'm writing you a ticket", host.Output);
-                Assert.True(TestHost.Field<Ped>(ticket, "_cop").IsInVehicle(TestHost.Field<Vehicle>(ticket, "_vCop"), false));
+                Assert.True(TestHost.Field<Ped>(ticket, "_cop").IsInVehicle(TestHost.Field<Vehicle>(ticket, "_copVehicle"), false));
                 Assert.Equal(2, host.Count("at 12 (183)") + host.Count("at 15 (183)"));
             }
         }
