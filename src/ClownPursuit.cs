@@ -30,8 +30,8 @@ namespace _1803StandardCallouts
             // Spawn 300 to 2000 units from the player; a Vector3.Zero result means no location was
             // found, and the callout is dropped before anything is spawned.
             var spawnData = LocationChooser.GetRandomLocation(300, 2000);
-            spawnPoint = spawnData.Item1;
-            spawnHeading = spawnData.Item2;
+            spawnPoint = spawnData.position;
+            spawnHeading = spawnData.heading;
 
             if (spawnPoint == Vector3.Zero)
             {

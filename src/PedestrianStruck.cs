@@ -80,10 +80,10 @@ namespace _1803StandardCallouts
         {
             // Get spawn point - 300-1000m from player on highway
             var spawnData = LocationChooser.GetRandomLocation(300, 1000);
-            // Item1 is the position and Item2 is the heading in degrees. The heading sets the
-            // direction of every offset used in the scenarios.
-            _spawnPoint = spawnData.Item1;
-            _spawnHeading = spawnData.Item2;
+            // The heading is in degrees. It sets the direction of every offset used in the
+            // scenarios.
+            _spawnPoint = spawnData.position;
+            _spawnHeading = spawnData.heading;
             
             // Set callout position
             CalloutPosition = _spawnPoint;

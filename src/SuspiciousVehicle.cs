@@ -42,11 +42,11 @@ namespace _1803StandardCallouts
 
         public override bool OnBeforeCalloutDisplayed()
         {
-            // The location is chosen between 300 and 1000 units from the player. Item1 is the
-            // position and Item2 is the heading in degrees.
+            // The location is chosen between 300 and 1000 units from the player. The heading is
+            // in degrees.
             var spawnData = LocationChooser.GetRandomLocation(300.0f, 1000.0f);
-            _spawnPoint = spawnData.Item1;
-            _spawnHeading = spawnData.Item2;
+            _spawnPoint = spawnData.position;
+            _spawnHeading = spawnData.heading;
 
             CalloutPosition = _spawnPoint;
             CalloutMessage = "Suspicious Vehicle";

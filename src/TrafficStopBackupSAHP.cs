@@ -63,8 +63,8 @@ namespace _1803StandardCallouts
             CopCars = LoadCopCars(Agency);
 
             var location = LocationChooser.GetClosestTrafficStopLocation(Agency, 2000f);
-            _spawnPoint = location.Item1;
-            float heading = location.Item2;
+            _spawnPoint = location.position;
+            float heading = location.heading;
 
             _copVehicle = new Vehicle(CopCars[Rnd.Next(CopCars.Length)], _spawnPoint, heading);
             // The stopped car spawns 10 units ahead along the cop car's forward axis, with the
