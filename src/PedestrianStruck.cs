@@ -233,12 +233,12 @@ namespace _1803StandardCallouts
                 string pedModel = PED_MODELS[Rnd.Next(PED_MODELS.Length)];
 
                 // Calculate direction from heading for victim position
-                float perpHeading = MathHelper.ConvertDegreesToRadians(_spawnHeading);
+                float headingRad = MathHelper.ConvertDegreesToRadians(_spawnHeading);
                 // This is a unit vector from the heading. Heading 0 gives (1,0,0) and heading 90
                 // gives (0,1,0), so the victim is placed 1.5 m along that vector.
                 Vector3 direction = new Vector3(
-                    (float)Math.Cos(perpHeading),
-                    (float)Math.Sin(perpHeading),
+                    (float)Math.Cos(headingRad),
+                    (float)Math.Sin(headingRad),
                     0
                 );
 
@@ -296,10 +296,10 @@ namespace _1803StandardCallouts
                 string vehicleModel = VEHICLE_MODELS[Rnd.Next(VEHICLE_MODELS.Length)];
 
                 // Spawn striking vehicle on shoulder
-                float perpHeading = MathHelper.ConvertDegreesToRadians(_spawnHeading);
+                float headingRad = MathHelper.ConvertDegreesToRadians(_spawnHeading);
                 Vector3 direction = new Vector3(
-                    (float)Math.Cos(perpHeading),
-                    (float)Math.Sin(perpHeading),
+                    (float)Math.Cos(headingRad),
+                    (float)Math.Sin(headingRad),
                     0
                 );
 
@@ -392,12 +392,12 @@ namespace _1803StandardCallouts
                 string vehicleModel = VEHICLE_MODELS[Rnd.Next(VEHICLE_MODELS.Length)];
                 
                 // Vehicle is already away from the scene
-                float perpHeading = MathHelper.ConvertDegreesToRadians(_spawnHeading);
+                float headingRad = MathHelper.ConvertDegreesToRadians(_spawnHeading);
                 // (sin, -cos) is perpendicular to the (cos, sin) vector used for the victim.
                 // Heading 0 gives (0,-1,0), so the vehicle starts 300 m in that direction.
                 Vector3 direction = new Vector3(
-                    (float)Math.Sin(perpHeading),
-                    -(float)Math.Cos(perpHeading),
+                    (float)Math.Sin(headingRad),
+                    -(float)Math.Cos(headingRad),
                     0
                 );
 
@@ -525,10 +525,10 @@ namespace _1803StandardCallouts
                 Game.LogTrivial("Failed to create LSPDFR pursuit: " + ex.Message);
                 
                 // Fallback: make driver drive away
-                float perpHeading = MathHelper.ConvertDegreesToRadians(_spawnHeading);
+                float headingRad = MathHelper.ConvertDegreesToRadians(_spawnHeading);
                 Vector3 direction = new Vector3(
-                    (float)Math.Sin(perpHeading),
-                    -(float)Math.Cos(perpHeading),
+                    (float)Math.Sin(headingRad),
+                    -(float)Math.Cos(headingRad),
                     0
                 );
                 Vector3 driveAwayPos = _strikingVehicle.Position + (direction * 1000.0f);

@@ -187,10 +187,10 @@ namespace _1803StandardCallouts
             {
                 string vehicleModel = VEHICLE_MODELS[Rnd.Next(VEHICLE_MODELS.Length)];
                 float headingRad = MathHelper.ConvertDegreesToRadians(_spawnHeading);
-                Vector3 forwardVector = new Vector3((float)Math.Cos((double)headingRad), (float)Math.Sin((double)headingRad), 0);
+                Vector3 rightVector = new Vector3((float)Math.Cos(headingRad), (float)Math.Sin(headingRad), 0);
                 // The vehicle sits 5 units from the spawn point along (cos h, sin h). For h = 90
                 // that is (0, 5, 0) relative to the point.
-                Vector3 vehiclePosition = _spawnPoint + forwardVector * 5f;
+                Vector3 vehiclePosition = _spawnPoint + rightVector * 5f;
 
                 _suspiciousVehicle = new Vehicle(vehicleModel, vehiclePosition, _spawnHeading);
                 _suspiciousVehicle.IsPersistent = true;
@@ -346,14 +346,6 @@ namespace _1803StandardCallouts
                     _suspiciousVehicle.IsEngineOn = true;
                     _driver.Tasks.Clear();
 
-                    float headingRad = MathHelper.ConvertDegreesToRadians(_spawnHeading);
-                    // This direction is (sin h, -cos h), which differs from the (cos h, sin h)
-                    // vector used to place the vehicle. For h = 0 it points along negative Y.
-                    Vector3 fleeDirection = new Vector3((float)Math.Sin((double)headingRad), -(float)Math.Cos((double)headingRad), 0);
-                    // fleeDestination is not used on this path; the pursuit drives the driver, and
-                    // only FleeWithoutPursuit uses its own copy.
-                    Vector3 fleeDestination = _suspiciousVehicle.Position + fleeDirection * 1000.0f;
-
                     bool pursuitCreated = false;
 
                     // Create LSPD pursuit
@@ -412,12 +404,13 @@ namespace _1803StandardCallouts
                 if (_driver != null && _driver.Exists() && _suspiciousVehicle != null && _suspiciousVehicle.Exists())
                 {
                     float headingRad = MathHelper.ConvertDegreesToRadians(_spawnHeading);
-                    Vector3 fleeDirection = new Vector3((float)Math.Sin((double)headingRad), -(float)Math.Cos((double)headingRad), 0);
+                    // This direction is (sin h, -cos h), which differs from the (cos h, sin h)
+                    // vector used to place the vehicle. For h = 0 it points along negative Y.
+                    Vector3 fleeDirection = new Vector3((float)Math.Sin(headingRad), -(float)Math.Cos(headingRad), 0);
                     Vector3 fleeDestination = _suspiciousVehicle.Position + fleeDirection * 1000.0f;
 
-                    // The driving flags are combined bit values cast to VehicleDrivingFlags. Speed
-                    // 30 is in the game's units per second.
-                    _driver.Tasks.DriveToPosition(fleeDestination, 30.0f, (VehicleDrivingFlags)(2 | 4 | 16 | 32 | 512 | 262144));
+                    // Speed 30 is in the game's units per second.
+                    _driver.Tasks.DriveToPosition(fleeDestination, 30.0f, VehicleDrivingFlags.YieldToCrossingPedestrians | VehicleDrivingFlags.DriveAroundVehicles | VehicleDrivingFlags.DriveAroundPeds | VehicleDrivingFlags.DriveAroundObjects | VehicleDrivingFlags.AllowWrongWay | VehicleDrivingFlags.AllowMedianCrossing);
 
                     if (_vehicleBlip != null && _vehicleBlip.Exists())
                     {
