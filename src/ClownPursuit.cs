@@ -10,8 +10,6 @@ namespace _1803StandardCallouts
     [CalloutInfo("ClownPursuit", CalloutProbability.High)]
     public class ClownPursuit : Callout
     {
-        private static readonly Random rng = new Random();
-
         private LHandle pursuit;
         private bool pursuitStarted = false;
 

@@ -113,22 +113,20 @@ namespace _1803StandardCallouts
         protected (Vector3 Position, float Heading) ChooseLocation((Vector3 Position, float Heading)[] locations)
         {
             var player = Game.LocalPlayer.Character.Position;
-            var List = new List<(Vector3 Position, float Heading)>();
+            var candidates = new List<(Vector3 Position, float Heading)>();
             foreach (var location in locations)
             {
                 float d = location.Position.DistanceTo(player);
                 if (d >= 200f && d <= 2500f)
-                    List.Add(location);
+                    candidates.Add(location);
             }
 
-            if (List.Count > 0)
+            if (candidates.Count > 0)
             {
-                var chosen = List[Rnd.Next(List.Count)];
-                return (chosen.Position, chosen.Heading);
+                return candidates[Rnd.Next(candidates.Count)];
             }
 
-            var fallback = locations[Rnd.Next(locations.Length)];
-            return (fallback.Position, fallback.Heading);
+            return locations[Rnd.Next(locations.Length)];
         }
 
         protected virtual void OnIncidentProcess(Ped player)
